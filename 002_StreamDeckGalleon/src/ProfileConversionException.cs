@@ -1,0 +1,4 @@
+namespace StreamDeckGalleon;
+
+public sealed class ProfileConversionException(string message, Exception? innerException = null)
+    : Exception(message, innerException);
