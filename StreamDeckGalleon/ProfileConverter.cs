@@ -135,7 +135,7 @@ public static class ProfileConverter
         }
 
         var packageModel = rootPackage["DeviceModel"]?.GetValue<string>() ?? string.Empty;
-        var warmedContexts = new List<ProfileContext>();
+        var contexts = new List<ProfileContext>();
         var originalActionIds = new List<string>();
 
         foreach (var rootEntry in rootEntries)
@@ -144,19 +144,18 @@ public static class ProfileConverter
 
             var prefix = NormalizePath(entry.FullName)[..^"/manifest.json".Length];
             var rootManifest = ReadJsonObject(entry, entry.FullName);
-            var context = AnalyzeProfile(source, prefix, rootManifest, packageModel, options, warnings, originalActionIds);
-            warmedContexts.Add(context);
+            contexts.Add(AnalyzeProfile(source, prefix, rootManifest, packageModel, options, warnings, originalActionIds));
         }
 
-        UpdatePackage(rootPackage, warmedContexts);
+        UpdatePackage(rootPackage, contexts);
 
         using var destinationStream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
         using var destination = new ZipArchive(destinationStream, ZipArchiveMode.Create, leaveOpen: false);
 
         WriteJsonEntry(destination, PackagePath, rootPackage);
-        CopyUnmanagedEntries(source, destination, warmedContexts);
+        CopyUnmanagedEntries(source, destination, contexts);
 
-        foreach (var context in warmedContexts)
+        foreach (var context in contexts)
         {
             WriteProfile(source, destination, context);
         }
@@ -166,7 +165,7 @@ public static class ProfileConverter
             warnings.Add("Plugin actions were preserved; install any plugins listed by Stream Deck after import.");
         }
 
-        return new ConversionStats(warmedContexts.Count, warmedContexts.Sum(context => context.Pages.Count), warmedContexts.Sum(context => context.Pages.Sum(page => page.Outputs.Count)), originalActionIds);
+        return new ConversionStats(contexts.Count, contexts.Sum(context => context.Pages.Count), contexts.Sum(context => context.Pages.Sum(page => page.Outputs.Count)), originalActionIds);
     }
 
     private static MemoryStream NormalizeLegacyArchive(ZipArchive source, List<string> warnings)
