@@ -683,31 +683,30 @@ public static class ProfileConverter
         var outputCount = CalculateOutputCount(keySequence.Count, encoderSequence.Count);
         var outputIds = Enumerable.Range(0, outputCount).Select(_ => NewId(upper: true)).ToArray();
 
-        var keyQueue = 0;
-        var encoderQueue = 0;
+        var keyIndex = 0;
+        var encoderIndex = 0;
         for (var outputIndex = 0; outputIndex < outputCount; outputIndex++)
         {
-            var isMainOutput = outputCount > 1 && outputIndex > 0;
-            var isNextOutput = outputCount > 1 && outputIndex < outputCount - 1;
-            var keyCapacity = TargetPositions(isMainOutput, isNextOutput).ToList();
+            var hasPreviousNavigation = outputCount > 1 && outputIndex > 0;
+            var hasNextNavigation = outputCount > 1 && outputIndex < outputCount - 1;
             var keyActions = new JsonObject();
-            foreach (var position in keyCapacity)
+            foreach (var position in TargetPositions(hasPreviousNavigation, hasNextNavigation))
             {
-                if (keyQueue >= keySequence.Count)
+                if (keyIndex >= keySequence.Count)
                 {
                     break;
                 }
-                var action = keySequence[keyQueue++];
+                var action = keySequence[keyIndex++];
                 if (action is not null)
                 {
                     keyActions[position] = action.DeepClone();
                 }
             }
-            if (isMainOutput)
+            if (hasPreviousNavigation)
             {
                 keyActions["0,3"] = page.IsMain ? CreatePageNavigationAction(previous: true) : CreateBackToParentAction();
             }
-            if (isNextOutput)
+            if (hasNextNavigation)
             {
                 keyActions["2,3"] = page.IsMain ? CreatePageNavigationAction(previous: false) : CreateOpenChildAction(outputIds[outputIndex + 1]);
             }
@@ -715,11 +714,11 @@ public static class ProfileConverter
             var encoderActions = new JsonObject();
             foreach (var position in TargetEncoderPositions())
             {
-                if (encoderQueue >= encoderSequence.Count)
+                if (encoderIndex >= encoderSequence.Count)
                 {
                     break;
                 }
-                var action = encoderSequence[encoderQueue++];
+                var action = encoderSequence[encoderIndex++];
                 if (action is not null)
                 {
                     encoderActions[position] = action.DeepClone();
@@ -729,8 +728,8 @@ public static class ProfileConverter
             page.Outputs.Add(new OutputPage(
                 outputIds[outputIndex],
                 BuildOutputPageManifest(page.Manifest, keypad, encoder, keyActions, encoderActions, outputIndex, outputCount),
-                isMainOutput,
-                isNextOutput));
+                hasPreviousNavigation,
+                hasNextNavigation));
         }
 
         if (outputCount > 1)
