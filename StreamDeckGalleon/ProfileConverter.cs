@@ -31,7 +31,7 @@ public static class ProfileConverter
 
     private static readonly Dictionary<string, DeviceLayout> KnownLayouts = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["GRETSCH"] = new DeviceLayout(TargetColumns, TargetRows, TargetEncoders, "Galleon 100 SD"),
+        [TargetModel] = new DeviceLayout(TargetColumns, TargetRows, TargetEncoders, "Galleon 100 SD"),
         ["20GAT9901"] = new DeviceLayout(8, 4, 0, "Stream Deck XL"),
         ["20GAT9902"] = new DeviceLayout(8, 4, 0, "Stream Deck XL"),
         ["10GAT9901"] = new DeviceLayout(8, 4, 0, "Stream Deck XL"),
@@ -1138,11 +1138,11 @@ public static class ProfileConverter
                 WriteJsonEntry(destination, $"{outputDestination}/manifest.json", outputPage.Manifest);
                 if (outputPage.HasPreviousNavigation)
                 {
-                    WriteTextEntry(destination, $"{outputDestination}/Images/GALLEON_CONVERTER_PREVIOUS.svg", PreviousSvg);
+                    WriteTextEntry(destination, $"{outputDestination}/{PreviousIconName}", PreviousSvg);
                 }
                 if (outputPage.HasNextNavigation)
                 {
-                    WriteTextEntry(destination, $"{outputDestination}/Images/GALLEON_CONVERTER_NEXT.svg", NextSvg);
+                    WriteTextEntry(destination, $"{outputDestination}/{NextIconName}", NextSvg);
                 }
             }
         }
