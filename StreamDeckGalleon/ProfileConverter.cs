@@ -274,7 +274,7 @@ public static class ProfileConverter
                 {
                     ["Current"] = "00000000-0000-0000-0000-000000000000",
                     ["Default"] = firstPage.Id.ToLowerInvariant(),
-                    ["Pages"] = new JsonArray(orderedPages.Select(page => (JsonNode?)JsonValue.Create(page.Id.ToLowerInvariant())).ToArray()),
+                    ["Pages"] = new JsonArray(orderedPages.Select(page => JsonValue.Create(page.Id.ToLowerInvariant())).ToArray()),
                 },
                 ["Version"] = "3.0",
             };
@@ -659,7 +659,7 @@ public static class ProfileConverter
         newRoot["Device"] = device;
 
         var pages = newRoot["Pages"] as JsonObject ?? new JsonObject();
-        pages["Pages"] = new JsonArray(orderedOutputIds.Select(id => (JsonNode?)JsonValue.Create(id)).ToArray());
+        pages["Pages"] = new JsonArray(orderedOutputIds.Select(id => JsonValue.Create(id)).ToArray());
         pages["Default"] = MapId(defaultPageId, pageOutputById);
         var sourceCurrent = pages["Current"]?.GetValue<string>() ?? string.Empty;
         if (!IsZeroId(sourceCurrent))
